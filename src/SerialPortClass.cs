@@ -144,6 +144,7 @@ namespace SerialPortClassLibrary {
         /// </summary>
         /// <param name="_PortNameOne">串口端口。</param>
         public SerialPortClass(string _PortNameOne) {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             InitializeSerialPort(_PortNameOne);
             keyPressInformation.Columns.Add("VoteMachineId", typeof(string));
             keyPressInformation.Columns.Add("IsSignIn", typeof(string));
@@ -532,6 +533,12 @@ namespace SerialPortClassLibrary {
                 KeyPressInformation.Rows[i][2] = 0;
                 KeyPressInformation.Rows[i][3] =0;
             }
+        }
+        /// <summary>
+        /// 关闭投票器。
+        /// </summary>
+        public void CloseMachine() {
+            closeMachine = true;
         }
         #endregion
 
@@ -1101,7 +1108,7 @@ namespace SerialPortClassLibrary {
                     if(serialPortOne.IsOpen) {
                         // After closeMachine is set, the 0x46 close command is sent only while one
                         // is below 100, so the count before it stops depends on where one stood.
-                        // Nothing in the code shown sets closeMachine to true.
+                        // CloseMachine sets closeMachine to true.
                         if(one < 100) {
                             serialPortOne.DiscardInBuffer();
                             serialPortOne.DiscardOutBuffer();
@@ -1422,22 +1429,22 @@ namespace SerialPortClassLibrary {
             string hexChar = string.Empty;
             switch (value) {
                 case 10:
-                    hexChar = "";
+                    hexChar = "A";
                     break;
                 case 11:
-                    hexChar = "";
+                    hexChar = "B";
                     break;
                 case 12:
-                    hexChar = "";
+                    hexChar = "C";
                     break;
                 case 13:
-                    hexChar = "";
+                    hexChar = "D";
                     break;
                 case 14:
-                    hexChar = "";
+                    hexChar = "E";
                     break;
                 case 15:
-                    hexChar = "";
+                    hexChar = "F";
                     break;
                 default:
                     hexChar = value.ToString();
@@ -1562,12 +1569,11 @@ namespace SerialPortClassLibrary {
                     }
                 } else if(length > byteLength) {
                     // When more than one frame's worth is read, the first header with a full frame
-                    // after it is copied out. The test i + byteLength < length needs at least one
-                    // extra byte after the frame, so a frame that ends exactly at the end of the
-                    // buffer is not taken.
+                    // after it is copied out, including a frame that ends exactly at the end of the
+                    // buffer.
                     for(int i = 0; i < length; i++) {
                         if(readOne[i] == byteOne && readOne[i + 1] == byteTwo) {
-                            if(i + byteLength < length) {
+                            if(i + byteLength <= length) {
                                 for(int j = 0; j < byteLength; j++) {
                                     saveByte[j] = readOne[i + j];
                                 }
