@@ -13,32 +13,32 @@ if (args.Length < 2) {
 }
 int mode = int.Parse(args[1]);
 string[] text = args.Skip(2).ToArray();
-var station = new SerialPortClass(args[0]);
+var keypads = new SerialPortClass(args[0]);
 
-station.StartCollect(1);
+keypads.StartCollect(1);
 Console.WriteLine("signing in; press Enter to end sign-in");
 Console.ReadLine();
-Console.WriteLine(station.VoteState);
-DataRow[] signedIn = station.KeyPressInformation.Select("IsSignIn = '1'");
+Console.WriteLine(keypads.VoteState);
+DataRow[] signedIn = keypads.KeyPressInformation.Select("IsSignIn = '1'");
 Console.WriteLine("signed in: " + string.Join(" ", signedIn.Select(row => row["VoteMachineId"])));
-station.EndCollect(1);
+keypads.EndCollect(1);
 
 if (mode == 2) {
-    station.StartCollect(2, text.Length > 0, false, string.Join(" ", text));
+    keypads.StartCollect(2, text.Length > 0, false, string.Join(" ", text));
 } else if (mode == 3) {
-    station.StartCollect(3, text.Skip(1).ToArray(), int.Parse(text[0]));
+    keypads.StartCollect(3, text.Skip(1).ToArray(), int.Parse(text[0]));
 } else {
-    station.StartCollect(mode);
+    keypads.StartCollect(mode);
 }
 Console.WriteLine("collecting; press Enter to end");
 Console.ReadLine();
-Console.WriteLine(station.VoteState);
+Console.WriteLine(keypads.VoteState);
 foreach (DataRow row in signedIn) {
     object data = row["VoteData"];
     Console.WriteLine(row["VoteMachineId"] + ": IsVote " + row["IsVote"] + ", VoteData "
         + (data is byte[] bytes ? Convert.ToHexString(bytes) : data));
 }
-station.EndCollect(mode);
-station.CloseMachine();
+keypads.EndCollect(mode);
+keypads.CloseMachine();
 Thread.Sleep(1000);
 return 0;
