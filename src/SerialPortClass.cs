@@ -266,17 +266,17 @@ namespace SerialPortClassLibrary {
                 serialPortOne.DiscardOutBuffer();
             }
             if(CollectMode == 2) {
-                startVote = true;
-                IsDownloadTitle = IsDownLoadTitle;
-                this.IsOneKey = IsOneKey;
-                if(!IsDownloadTitle) {
+                if(!IsDownLoadTitle) {
                     one = 0;
                 }else {
                     commandWriteOne = getVoteTitle(VoteTitle);
                     // The title command is built now and sent again on every download tick until
-                    // one reaches -1.
+                    // one reaches -1. A title that cannot be encoded throws before the vote starts.
                     one = -200;
                 }
+                startVote = true;
+                IsDownloadTitle = IsDownLoadTitle;
+                this.IsOneKey = IsOneKey;
                 indexOne = -1;
             }
         }
@@ -304,7 +304,6 @@ namespace SerialPortClassLibrary {
                 serialPortOne.DiscardOutBuffer();
             }
             if(CollectMode == 3) {
-                startElection = true;
                 int ElectionCount=VoteOption.Length;
                 // Builds the '*' and '@' separated text that getElectionList parses back apart.
                 // The names themselves must not contain '*' or '@'.
@@ -318,6 +317,7 @@ namespace SerialPortClassLibrary {
                     
                 }
                 commandWriteOne = getElectionList(electionList);
+                startElection = true;
                 // A value of -200 starts the download phase in the timer: reopen the port with
                 // longer timeouts, send the list repeatedly while one counts up to -2, restore the
                 // timeouts at -1, then poll from 0.
@@ -414,8 +414,8 @@ namespace SerialPortClassLibrary {
                             byteData[2] = 0xa1;
                             // The candidate count and the number that may be chosen must each fit
                             // in one byte, and the encoded list length must be at most 255 plus 8.
-                            // Otherwise Convert throws, the catch swallows it, and an empty array
-                            // is returned.
+                            // Otherwise Convert throws, and the error reaches the caller before the
+                            // election starts.
                             byteData[3] = Convert.ToByte(stringData[0]);
                             byteData[4] = Convert.ToByte(stringData[1]);
                             byteData[5] = Convert.ToByte(length - 8);
@@ -454,6 +454,7 @@ namespace SerialPortClassLibrary {
                         }
                     }
                 } catch {
+                    throw;
                 }
             }
             return new byte[0];
@@ -1418,7 +1419,7 @@ namespace SerialPortClassLibrary {
                         name = name.Insert(nameLength - i, ".");
                     }
                 }
-                return Convert.ToDouble(name);
+                return Convert.ToDouble(name, System.Globalization.CultureInfo.InvariantCulture);
             } catch {
                 // Text that does not parse gives -1, which is then stored as that keypad's score.
                 return -1;
@@ -1507,8 +1508,8 @@ namespace SerialPortClassLibrary {
         /// <returns></returns>
         private byte[] getByteByCyclicalRedundancyCheck(byte[] readOne, byte byteOne, byte byteTwo, int byteLength) {
             // Reassembles one frame of byteLength bytes that starts with byteOne, byteTwo and ends
-            // in a two-byte CRC. Returns the frame, or an empty or partly filled array when no
-            // whole valid frame is found, so callers test the returned length before using it.
+            // in a two-byte CRC. Returns the frame, or an empty array when no whole valid frame
+            // is found, so callers test the returned length before using it.
             int length = readOne.Length;
             byte[] readData;
             if(length >= byteLength) {
@@ -1552,11 +1553,10 @@ namespace SerialPortClassLibrary {
                                 return saveByte;
                             }
                         } else {
-                            // The scan for the header reads readOne[i + 1], so a match at the last
-                            // index reads one byte past the frame. When a header is found, the
-                            // bytes from it to the end are kept as a partial frame and an empty
-                            // array is returned.
-                            for(int i = 0; i < byteLength; i++) {
+                            // The scan for the header reads readOne[i + 1], so it stops one byte
+                            // before the end. When a header is found, the bytes from it to the end
+                            // are kept as a partial frame and an empty array is returned.
+                            for(int i = 0; i < byteLength - 1; i++) {
                                 if(readOne[i] == byteOne && readOne[i + 1] == byteTwo) {
                                     for(int j = 0; j < (byteLength - i); j++) {
                                         saveByte[j] = readOne[i + j];
@@ -1569,23 +1569,25 @@ namespace SerialPortClassLibrary {
                     }
                 } else if(length > byteLength) {
                     // When more than one frame's worth is read, the first header with a full frame
-                    // after it is copied out, including a frame that ends exactly at the end of the
-                    // buffer.
-                    for(int i = 0; i < length; i++) {
+                    // after it that passes the CRC is copied out, including a frame that ends
+                    // exactly at the end of the buffer.
+                    for(int i = 0; i < length - 1; i++) {
                         if(readOne[i] == byteOne && readOne[i + 1] == byteTwo) {
                             if(i + byteLength <= length) {
                                 for(int j = 0; j < byteLength; j++) {
                                     saveByte[j] = readOne[i + j];
                                 }
-                                // The frame returned here is saveByte itself, not a copy, and its
-                                // CRC is not checked.
-                                return saveByte;
+                                // The frame returned here is saveByte itself, not a copy.
+                                readData = CyclicalRedundancyCheckOne(saveByte, false);
+                                if(readData[0] == saveByte[byteLength - 2] && readData[1] == saveByte[byteLength - 1]) {
+                                    return saveByte;
+                                }
                             }
                         }
                     }
                 }
             }
-            return saveByte;
+            return new byte[0];
         }
 
         /// <summary>

@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 using static SerialPortClassLibrary.Tests.Keypads;
 
@@ -14,6 +15,8 @@ namespace SerialPortClassLibrary.Tests {
                 Until(() => keypads.VoteState == "开始选举");
                 keypads.EndCollect(3);
                 Assert.DoesNotContain(station.Heard, line => line.StartsWith("election"));
+                // A name that GB2312 cannot encode throws instead of starting without the list.
+                Assert.ThrowsAny<Exception>(() => keypads.StartCollect(3, new[] { "한", "李四" }, 1));
 
                 keypads.StartCollect(3, new[] { "张三", "李四", "Wang" }, 2);
                 Until(keypads, "IsVote", 1, 3);

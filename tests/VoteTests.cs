@@ -1,4 +1,6 @@
+using System;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 using static SerialPortClassLibrary.Tests.Keypads;
 
@@ -37,6 +39,10 @@ namespace SerialPortClassLibrary.Tests {
             var (station, keypads) = Connect("/dev/ttyUSB73", Answers);
             using (station) {
                 SignIn(keypads, 1, 2, 4, 5);
+                // A title that GB2312 cannot encode throws and starts no vote.
+                Assert.ThrowsAny<Exception>(() => keypads.StartCollect(2, true, false, "한"));
+                Thread.Sleep(500);
+                Assert.DoesNotContain("poll vote after title", station.Heard);
                 station.SetAnswer("3=2");
                 keypads.StartCollect(2, true, false, "会议 Vote1");
                 AssertVotes(keypads);
@@ -60,6 +66,14 @@ namespace SerialPortClassLibrary.Tests {
             read[0] = 0x33;
             frame.CopyTo(read, 1);
             Assert.Equal(frame, (byte[])reassemble.Invoke(keypads, new object[] { read, (byte)0x62, (byte)0x05, 17 }));
+            // A header whose frame fails the CRC is passed over for the valid frame at the end,
+            // and a later read with no frame gives nothing, not the frame before.
+            read = new byte[19];
+            read[0] = 0x62;
+            read[1] = 0x05;
+            frame.CopyTo(read, 2);
+            Assert.Equal(frame, (byte[])reassemble.Invoke(keypads, new object[] { read, (byte)0x62, (byte)0x05, 17 }));
+            Assert.Empty((byte[])reassemble.Invoke(keypads, new object[] { new byte[18], (byte)0x62, (byte)0x05, 17 }));
         }
     }
 }
