@@ -271,7 +271,8 @@ namespace SerialPortClassLibrary {
                 }else {
                     commandWriteOne = getVoteTitle(VoteTitle);
                     // The title command is built now and sent again on every download tick until
-                    // one reaches -1. A title that cannot be encoded throws before the vote starts.
+                    // one reaches -1. A title that cannot be encoded throws before the vote
+                    // starts.
                     one = -200;
                 }
                 startVote = true;
