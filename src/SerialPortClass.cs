@@ -29,7 +29,7 @@ namespace SerialPortClassLibrary {
         /// <summary>
         /// 投票器是否配置好。
         /// </summary>
-        bool signOne = false;
+        bool configuring = false;
 
         /// <summary>
         /// 是否开始签到。
@@ -79,17 +79,17 @@ namespace SerialPortClassLibrary {
         /// <summary>
         /// 当前进行的是第几个操作。
         /// </summary>
-        int indexOne = -1;
+        int rowIndex = -1;
 
         /// <summary>
         /// 当前进行的命令的第几位。
         /// </summary>
-        int one = 0;
+        int pollIndex = 0;
 
         /// <summary>
         /// 超时时间。
         /// </summary>
-        int timerCount = 60;
+        int timerInterval = 60;
 
         /// <summary>
         /// 投票器数量。
@@ -170,8 +170,8 @@ namespace SerialPortClassLibrary {
                 // The keypad link runs at 19200 baud, 8 data bits, no parity, 1 stop bit. The read
                 // and write timeouts reuse the 60 ms timer period.
                 serialPortOne = new SerialPort(PortNameOne, 19200,Parity.None,8,StopBits.One);
-                serialPortOne.ReadTimeout = timerCount;
-                serialPortOne.WriteTimeout = timerCount;
+                serialPortOne.ReadTimeout = timerInterval;
+                serialPortOne.WriteTimeout = timerInterval;
                 serialPortOne.DataReceived +=
                     new SerialDataReceivedEventHandler(serialPortOne_DataReceived);
                 IsPortName = serialPortOne.IsOpen;
@@ -185,17 +185,17 @@ namespace SerialPortClassLibrary {
                 }
                 
             } catch {
-                // When setup fails, the port is closed and an exception is thrown, so signOne
+                // When setup fails, the port is closed and an exception is thrown, so configuring
                 // stays false and no timer is created. Every public method then returns early
                 // because timerOne is null.
                 CloseSerialPort(serialPortOne);
                 throw new Exception("串口" + PortNameOne + "设置错误！");
             }
-            // signOne set true makes the timer send the configuration query until a valid 0xFC
+            // configuring set true makes the timer send the configuration query until a valid 0xFC
             // reply clears it. No mode command is sent before that reply arrives.
-            signOne = true;
+            configuring = true;
             timerOne = new System.Timers.Timer();
-            timerOne.Interval = timerCount;
+            timerOne.Interval = timerInterval;
 
             timerOne.Elapsed += new ElapsedEventHandler(timerOne_Elapsed);
             timerOne.Start();
@@ -229,17 +229,17 @@ namespace SerialPortClassLibrary {
                 startSignIn = true;
                 // A value of -100 makes the timer send the sign-in start broadcast for 100 ticks
                 // before polling begins at 0.
-                one = -100;
+                pollIndex = -100;
             }else if(CollectMode == 4) {
                 startExamine = true;
-                one = 0;
+                pollIndex = 0;
             }else if(CollectMode == 5) {
                 startEvaluate = true;
-                one = 0;
+                pollIndex = 0;
             }
             // The start flags are only ever set here, not cleared. A second mode started without
             // EndCollect stays active alongside the first, and both use the same counter.
-            indexOne = -1;
+            rowIndex = -1;
         }
         /// <summary>
         /// 开始采集数据。
@@ -267,18 +267,18 @@ namespace SerialPortClassLibrary {
             }
             if(CollectMode == 2) {
                 if(!IsDownLoadTitle) {
-                    one = 0;
+                    pollIndex = 0;
                 }else {
                     commandWriteOne = getVoteTitle(VoteTitle);
                     // The title command is built now and sent again on every download tick until
-                    // one reaches -1. A title that cannot be encoded throws before the vote
+                    // pollIndex reaches -1. A title that cannot be encoded throws before the vote
                     // starts.
-                    one = -200;
+                    pollIndex = -200;
                 }
                 startVote = true;
                 IsDownloadTitle = IsDownLoadTitle;
                 this.IsOneKey = IsOneKey;
-                indexOne = -1;
+                rowIndex = -1;
             }
         }
         /// <summary>
@@ -320,10 +320,10 @@ namespace SerialPortClassLibrary {
                 commandWriteOne = getElectionList(electionList);
                 startElection = true;
                 // A value of -200 starts the download phase in the timer: reopen the port with
-                // longer timeouts, send the list repeatedly while one counts up to -2, restore the
-                // timeouts at -1, then poll from 0.
-                one = -200;
-                indexOne = -1;
+                // longer timeouts, send the list repeatedly while pollIndex counts up to -2,
+                // restore the timeouts at -1, then poll from 0.
+                pollIndex = -200;
+                rowIndex = -1;
             }
         }
 
@@ -555,7 +555,7 @@ namespace SerialPortClassLibrary {
             if(serialPortOne == null) {
                 return;
             }
-            if(signOne) {
+            if(configuring) {
                 commandWriteOne = new byte[10];
                 if(serialPortOne.IsOpen) {
                     commandWriteOne[0] = 0x46;
@@ -583,8 +583,8 @@ namespace SerialPortClassLibrary {
                     if(startSignIn) {//开始签到。
                         // During the -100 to -1 lead-in, the start command is broadcast once per
                         // tick. The "ready" state text is set only on the first tick.
-                        if(one < 0) {
-                            if(one == -100) {
+                        if(pollIndex < 0) {
+                            if(pollIndex == -100) {
                                 VoteState = "准备签到";
                             }
                             commandWriteOne = new byte[9];
@@ -605,15 +605,15 @@ namespace SerialPortClassLibrary {
                                     serialPortOne.Write(commandWriteOne, 0, 9);
                                 } catch { }
                             }
-                        } else if(one >= 0) {
+                        } else if(pollIndex >= 0) {
                             // Indices 0 to voteMachineCount-1 poll single keypads, and index
                             // voteMachineCount sends a poll addressed to max. After that the cycle
                             // wraps back to 0.
-                            if(one > voteMachineCount) {
-                                one = 0;
+                            if(pollIndex > voteMachineCount) {
+                                pollIndex = 0;
                             }
-                            if(one >= 0) {
-                                if(one == 0) {
+                            if(pollIndex >= 0) {
+                                if(pollIndex == 0) {
                                     VoteState = "开始签到";
                                 }
                                 commandWriteOne = new byte[10];
@@ -624,11 +624,11 @@ namespace SerialPortClassLibrary {
                                     commandWriteOne[0] = 0xfa;
                                     commandWriteOne[1] = addressCode;
                                     commandWriteOne[2] = 0xa3;
-                                    if(one < voteMachineCount) {
-                                        int id = Convert.ToInt32(KeyPressInformation.Rows[one][0].ToString());
+                                    if(pollIndex < voteMachineCount) {
+                                        int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex][0].ToString());
                                         commandWriteOne[3] = Convert.ToByte((id & 0xff00) / 0x100);
                                         commandWriteOne[4] = Convert.ToByte(id & 0xff);
-                                    } else if(one == voteMachineCount) {//发送查询器材阶段，发送查询指令表明所有的器材编号都不对，所有的都要返回错误信息，就知道了器材数量和编号。
+                                    } else if(pollIndex == voteMachineCount) {//发送查询器材阶段，发送查询指令表明所有的器材编号都不对，所有的都要返回错误信息，就知道了器材数量和编号。
                                         commandWriteOne[3] = 0;
                                         commandWriteOne[4] = max;
                                     }
@@ -636,13 +636,13 @@ namespace SerialPortClassLibrary {
                                     // keypad. It holds that keypad's id if its row is already
                                     // marked, otherwise the max placeholder. The first poll of
                                     // each round carries only the placeholder.
-                                    if(one == 0) {
+                                    if(pollIndex == 0) {
                                         commandWriteOne[5] = 0;
                                         commandWriteOne[6] = max;
                                         commandWriteOne[7] = 0x42;
-                                    } else if(one > 0) {
-                                        if(KeyPressInformation.Rows[one - 1][1].ToString() == "1") {
-                                            int id = Convert.ToInt32(KeyPressInformation.Rows[one - 1][0].ToString());
+                                    } else if(pollIndex > 0) {
+                                        if(KeyPressInformation.Rows[pollIndex - 1][1].ToString() == "1") {
+                                            int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex - 1][0].ToString());
                                             commandWriteOne[5] = Convert.ToByte((id & 0xff00) / 0x100);
                                             commandWriteOne[6] = Convert.ToByte(id & 0xff);
                                             commandWriteOne[7] = 0x42;
@@ -661,7 +661,7 @@ namespace SerialPortClassLibrary {
                                 }
                             }
                         }
-                        one++;
+                        pollIndex++;
                     } else if(!(startVote || startElection || startExamine || startEvaluate)) {//结束签到。
                         // With every mode stopped, the sign-in end or start broadcast keeps being
                         // sent on every tick. IsSignIn starts true and is never changed in this
@@ -728,11 +728,11 @@ namespace SerialPortClassLibrary {
 
                     if(startVote) {//开始投票。
                         if(!IsDownloadTitle) {
-                            if(one > voteMachineCount) {
-                                one = 0;
+                            if(pollIndex > voteMachineCount) {
+                                pollIndex = 0;
                             }
-                            if(one >= 0) {
-                                if(one == 0) {
+                            if(pollIndex >= 0) {
+                                if(pollIndex == 0) {
                                     VoteState = "开始表决";
                                 }
                                 commandWriteOne = new byte[15];
@@ -749,11 +749,11 @@ namespace SerialPortClassLibrary {
                                         commandWriteOne[0] = 0x44;
                                     }
                                     commandWriteOne[1] = addressCode;
-                                    if(one < voteMachineCount) {
-                                        int id = Convert.ToInt32(KeyPressInformation.Rows[one][0].ToString());
+                                    if(pollIndex < voteMachineCount) {
+                                        int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex][0].ToString());
                                         commandWriteOne[2] = Convert.ToByte((id & 0xff00) / 0x100);
                                         commandWriteOne[3] = Convert.ToByte(id & 0xff);
-                                    } else if(one == voteMachineCount) {//发送查询器材阶段，发送查询指令表明所有的器材编号都不对，所有的都要返回错误信息，就知道了器材数量和编号。
+                                    } else if(pollIndex == voteMachineCount) {//发送查询器材阶段，发送查询指令表明所有的器材编号都不对，所有的都要返回错误信息，就知道了器材数量和编号。
                                         commandWriteOne[2] = 0;
                                         commandWriteOne[3] = max;
                                     }
@@ -763,17 +763,17 @@ namespace SerialPortClassLibrary {
                                     commandWriteOne[7] = 0x00;
                                     commandWriteOne[8] = 0x00;
                                     commandWriteOne[9] = 0x00;
-                                    if(one == 0) {
+                                    if(pollIndex == 0) {
                                         commandWriteOne[10] = 0x81;
                                         commandWriteOne[11] = 0;
                                         commandWriteOne[12] = max;
-                                    } else if(one > 0) {
+                                    } else if(pollIndex > 0) {
                                         // Column 2 set to "1" means this keypad's vote was
                                         // received. Sending its id back lets the keypad see that
                                         // its vote was received.
-                                        if(KeyPressInformation.Rows[one - 1][2].ToString() == "1") {
+                                        if(KeyPressInformation.Rows[pollIndex - 1][2].ToString() == "1") {
                                             commandWriteOne[10] = 0x81;
-                                            int id = Convert.ToInt32(KeyPressInformation.Rows[one - 1][0].ToString());
+                                            int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex - 1][0].ToString());
                                             commandWriteOne[11] = Convert.ToByte((id & 0xff00) / 0x100);
                                             commandWriteOne[12] = Convert.ToByte(id & 0xff);
                                         } else {
@@ -789,63 +789,63 @@ namespace SerialPortClassLibrary {
                                         serialPortOne.Write(commandWriteOne, 0, 15);
                                     } catch { }
                                 }
-                                one++;
+                                pollIndex++;
                             }
                         } else {
                             // Download phase: on the first tick the port is reopened and the timer
                             // slowed by half the command length in milliseconds. For example a
                             // 27-byte title gives 13 + 60 = 73 ms, which leaves time for the
                             // longer frame to be sent.
-                            if(one >= -200 && one < -199) {
+                            if(pollIndex >= -200 && pollIndex < -199) {
                                 try {
                                     if(serialPortOne.IsOpen) {
                                         serialPortOne.Close();
                                     }
 
-                                    serialPortOne.ReadTimeout = (commandWriteOne.Length / 2) + timerCount;
-                                    serialPortOne.WriteTimeout = (commandWriteOne.Length / 2) + timerCount;
+                                    serialPortOne.ReadTimeout = (commandWriteOne.Length / 2) + timerInterval;
+                                    serialPortOne.WriteTimeout = (commandWriteOne.Length / 2) + timerInterval;
                                     serialPortOne.Open();
                                     serialPortOne.DiscardInBuffer();
                                     serialPortOne.DiscardOutBuffer();
                                 } catch { }
                                 try {
                                     timerOne.Stop();
-                                    timerOne.Interval = (commandWriteOne.Length / 2) + timerCount;
+                                    timerOne.Interval = (commandWriteOne.Length / 2) + timerInterval;
                                     timerOne.Start();
                                 } catch { }
-                            } else if(one >= -199 && one < -1) {
+                            } else if(pollIndex >= -199 && pollIndex < -1) {
                                 if(serialPortOne.IsOpen) {
                                     serialPortOne.DiscardInBuffer();
                                     serialPortOne.DiscardOutBuffer();
-                                    if(one == -199) {
+                                    if(pollIndex == -199) {
                                         VoteState = "请稍候…";
                                     }
                                     try {
                                         serialPortOne.Write(commandWriteOne, 0, commandWriteOne.Length);
                                     } catch { }
                                 }
-                            } else if(one >= -1 && one < 0) {
+                            } else if(pollIndex >= -1 && pollIndex < 0) {
                                 try {
                                     if(serialPortOne.IsOpen) {
                                         serialPortOne.Close();
                                     }
-                                    serialPortOne.ReadTimeout = timerCount;
-                                    serialPortOne.WriteTimeout = timerCount;
+                                    serialPortOne.ReadTimeout = timerInterval;
+                                    serialPortOne.WriteTimeout = timerInterval;
                                     serialPortOne.Open();
                                     serialPortOne.DiscardInBuffer();
                                     serialPortOne.DiscardOutBuffer();
                                 } catch { }
                                 try {
                                     timerOne.Stop();
-                                    timerOne.Interval = timerCount;
+                                    timerOne.Interval = timerInterval;
                                     timerOne.Start();
                                 } catch { }
-                            } else if(one >= 0) {
-                                if(one > voteMachineCount) {
-                                    one = 0;
+                            } else if(pollIndex >= 0) {
+                                if(pollIndex > voteMachineCount) {
+                                    pollIndex = 0;
                                 }
-                                if(one >= 0) {
-                                    if(one == 0) {
+                                if(pollIndex >= 0) {
+                                    if(pollIndex == 0) {
                                         VoteState = "开始表决";
                                     }
                                     commandWriteOne = new byte[10];
@@ -858,21 +858,21 @@ namespace SerialPortClassLibrary {
                                         commandWriteOne[0] = 0xfa;
                                         commandWriteOne[1] = addressCode;
                                         commandWriteOne[2] = 0xa5;
-                                        if(one < voteMachineCount) {
-                                            int id = Convert.ToInt32(KeyPressInformation.Rows[one][0].ToString());
+                                        if(pollIndex < voteMachineCount) {
+                                            int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex][0].ToString());
                                             commandWriteOne[3] = Convert.ToByte((id & 0xff00) / 0x100);
                                             commandWriteOne[4] = Convert.ToByte(id & 0xff);
                                         } else {
                                             commandWriteOne[3] = 0;
                                             commandWriteOne[4] = max;
                                         }
-                                        if(one == 0) {
+                                        if(pollIndex == 0) {
                                             commandWriteOne[5] = 0;
                                             commandWriteOne[6] = max;
                                             commandWriteOne[7] = 0x82;
-                                        } else if(one > 0) {
-                                            if(KeyPressInformation.Rows[one - 1][2].ToString() == "1") {
-                                                int id = Convert.ToInt32(KeyPressInformation.Rows[one - 1][0].ToString());
+                                        } else if(pollIndex > 0) {
+                                            if(KeyPressInformation.Rows[pollIndex - 1][2].ToString() == "1") {
+                                                int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex - 1][0].ToString());
                                                 commandWriteOne[5] = Convert.ToByte((id & 0xff00) / 0x100);
                                                 commandWriteOne[6] = Convert.ToByte(id & 0xff);
                                                 commandWriteOne[7] = 0x82;
@@ -891,60 +891,60 @@ namespace SerialPortClassLibrary {
                                     }
                                 }
                             }
-                            one++;
+                            pollIndex++;
                         }
                     }
 
                     if(startElection) {//开始选举。
-                        if(one >= -200 && one < -199) {
+                        if(pollIndex >= -200 && pollIndex < -199) {
                             try {
                                 if(serialPortOne.IsOpen) {
                                     serialPortOne.Close();
                                 }
-                                serialPortOne.ReadTimeout = (commandWriteOne.Length / 2) + timerCount;
-                                serialPortOne.WriteTimeout = (commandWriteOne.Length / 2) + timerCount;
+                                serialPortOne.ReadTimeout = (commandWriteOne.Length / 2) + timerInterval;
+                                serialPortOne.WriteTimeout = (commandWriteOne.Length / 2) + timerInterval;
                                 serialPortOne.Open();
                                 serialPortOne.DiscardInBuffer();
                                 serialPortOne.DiscardOutBuffer();
                             } catch { }
                             try {
                                 timerOne.Stop();
-                                timerOne.Interval = (commandWriteOne.Length / 2) + timerCount;
+                                timerOne.Interval = (commandWriteOne.Length / 2) + timerInterval;
                                 timerOne.Start();
                             } catch { }
-                        } else if(one >= -199 && one < -1) {
+                        } else if(pollIndex >= -199 && pollIndex < -1) {
                             if(serialPortOne.IsOpen) {
                                 serialPortOne.DiscardInBuffer();
                                 serialPortOne.DiscardOutBuffer();
-                                if(one == -199) {
+                                if(pollIndex == -199) {
                                     VoteState = "请稍候…";
                                 }
                                 try {
                                     serialPortOne.Write(commandWriteOne, 0, commandWriteOne.Length);
                                 } catch { }
                             }
-                        } else if(one >= -1 && one < 0) {
+                        } else if(pollIndex >= -1 && pollIndex < 0) {
                             try {
                                 if(serialPortOne.IsOpen) {
                                     serialPortOne.Close();
                                 }
-                                serialPortOne.ReadTimeout = timerCount;
-                                serialPortOne.WriteTimeout = timerCount;
+                                serialPortOne.ReadTimeout = timerInterval;
+                                serialPortOne.WriteTimeout = timerInterval;
                                 serialPortOne.Open();
                                 serialPortOne.DiscardInBuffer();
                                 serialPortOne.DiscardOutBuffer();
                             } catch { }
                             try {
                                 timerOne.Stop();
-                                timerOne.Interval = timerCount;
+                                timerOne.Interval = timerInterval;
                                 timerOne.Start();
                             } catch { }
-                        } else if(one >= 0) {
-                            if(one > voteMachineCount) {
-                                one = 0;
+                        } else if(pollIndex >= 0) {
+                            if(pollIndex > voteMachineCount) {
+                                pollIndex = 0;
                             }
-                            if(one >= 0) {
-                                if(one == 0) {
+                            if(pollIndex >= 0) {
+                                if(pollIndex == 0) {
                                     VoteState = "开始选举";
                                 }
                                 commandWriteOne = new byte[10];
@@ -957,21 +957,21 @@ namespace SerialPortClassLibrary {
                                     commandWriteOne[0] = 0xfa;
                                     commandWriteOne[1] = addressCode;
                                     commandWriteOne[2] = 0xa3;
-                                    if(one < voteMachineCount) {
-                                        int id = Convert.ToInt32(KeyPressInformation.Rows[one][0].ToString());
+                                    if(pollIndex < voteMachineCount) {
+                                        int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex][0].ToString());
                                         commandWriteOne[3] = Convert.ToByte((id & 0xff00) / 0x100);
                                         commandWriteOne[4] = Convert.ToByte(id & 0xff);
-                                    } else if(one == voteMachineCount) {//发送查询器材阶段，发送查询指令表明所有的器材编号都不对，所有的都要返回错误信息，就知道了器材数量和编号。
+                                    } else if(pollIndex == voteMachineCount) {//发送查询器材阶段，发送查询指令表明所有的器材编号都不对，所有的都要返回错误信息，就知道了器材数量和编号。
                                         commandWriteOne[3] = 0;
                                         commandWriteOne[4] = max;
                                     }
-                                    if(one == 0) {
+                                    if(pollIndex == 0) {
                                         commandWriteOne[5] = 0;
                                         commandWriteOne[6] = max;
                                         commandWriteOne[7] = 0x82;
-                                    } else if(one > 0) {
-                                        if(KeyPressInformation.Rows[one - 1][2].ToString() == "1") {
-                                            int id = Convert.ToInt32(KeyPressInformation.Rows[one - 1][0].ToString());
+                                    } else if(pollIndex > 0) {
+                                        if(KeyPressInformation.Rows[pollIndex - 1][2].ToString() == "1") {
+                                            int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex - 1][0].ToString());
                                             commandWriteOne[5] = Convert.ToByte((id & 0xff00) / 0x100);
                                             commandWriteOne[6] = Convert.ToByte(id & 0xff);
                                             commandWriteOne[7] = 0x82;
@@ -992,15 +992,15 @@ namespace SerialPortClassLibrary {
                         }
                         // The counter advances on every tick, including the download ticks from
                         // -200 to -1, so the send phase lasts 198 ticks.
-                        one++;
+                        pollIndex++;
                     }
 
                     if(startExamine) {
-                        if(one > voteMachineCount) {
-                            one = 0;
+                        if(pollIndex > voteMachineCount) {
+                            pollIndex = 0;
                         }
-                        if(one >= 0) {
-                            if(one == 0) {
+                        if(pollIndex >= 0) {
+                            if(pollIndex == 0) {
                                 VoteState = "开始评定";
                             }
                             commandWriteOne = new byte[15];
@@ -1010,11 +1010,11 @@ namespace SerialPortClassLibrary {
                                 serialPortOne.ReceivedBytesThreshold = 17;
                                 commandWriteOne[0] = 0x43;
                                 commandWriteOne[1] = addressCode;
-                                if(one < voteMachineCount) {
-                                    int id = Convert.ToInt32(KeyPressInformation.Rows[one][0].ToString());
+                                if(pollIndex < voteMachineCount) {
+                                    int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex][0].ToString());
                                     commandWriteOne[2] = Convert.ToByte((id & 0xff00) / 0x100);
                                     commandWriteOne[3] = Convert.ToByte(id & 0xff);
-                                } else if(one == voteMachineCount) {
+                                } else if(pollIndex == voteMachineCount) {
                                     commandWriteOne[2] = 0;
                                     commandWriteOne[3] = max;
                                 }
@@ -1024,13 +1024,13 @@ namespace SerialPortClassLibrary {
                                 commandWriteOne[7] = 0x00;
                                 commandWriteOne[8] = 0x00;
                                 commandWriteOne[9] = 0x00;
-                                if(one == 0) {
+                                if(pollIndex == 0) {
                                     commandWriteOne[10] = 0x81;
                                     commandWriteOne[11] = 0;
                                     commandWriteOne[12] = max;
-                                } else if(one > 0) {
-                                    int id = Convert.ToInt32(KeyPressInformation.Rows[one - 1][0].ToString());
-                                    if(KeyPressInformation.Rows[one - 1][2].ToString() == "1") {
+                                } else if(pollIndex > 0) {
+                                    int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex - 1][0].ToString());
+                                    if(KeyPressInformation.Rows[pollIndex - 1][2].ToString() == "1") {
                                         commandWriteOne[10] = 0x81;
                                         commandWriteOne[11] = Convert.ToByte((id & 0xff00) / 0x100);
                                         commandWriteOne[12] = Convert.ToByte(id & 0xff);
@@ -1047,16 +1047,16 @@ namespace SerialPortClassLibrary {
                                     serialPortOne.Write(commandWriteOne, 0, 15);
                                 } catch { }
                             }
-                            one++;
+                            pollIndex++;
                         }
                     }
 
                     if(startEvaluate) {
-                        if(one > voteMachineCount) {
-                            one = 0;
+                        if(pollIndex > voteMachineCount) {
+                            pollIndex = 0;
                         }
-                        if(one >= 0) {
-                            if(one == 0) {
+                        if(pollIndex >= 0) {
+                            if(pollIndex == 0) {
                                 VoteState = "开始评分";
                             }
                             commandWriteOne = new byte[15];
@@ -1066,11 +1066,11 @@ namespace SerialPortClassLibrary {
                                 serialPortOne.ReceivedBytesThreshold = 17;
                                 commandWriteOne[0] = 0x41;
                                 commandWriteOne[1] = addressCode;
-                                if(one < voteMachineCount) {
-                                    int id = Convert.ToInt32(KeyPressInformation.Rows[one][0].ToString());
+                                if(pollIndex < voteMachineCount) {
+                                    int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex][0].ToString());
                                     commandWriteOne[2] = Convert.ToByte((id & 0xff00) / 0x100);
                                     commandWriteOne[3] = Convert.ToByte(id & 0xff);
-                                } else if(one == voteMachineCount) {
+                                } else if(pollIndex == voteMachineCount) {
                                     commandWriteOne[2] = 0;
                                     commandWriteOne[3] = max;
                                 }
@@ -1080,14 +1080,14 @@ namespace SerialPortClassLibrary {
                                 commandWriteOne[7] = 0x00;
                                 commandWriteOne[8] = 0x00;
                                 commandWriteOne[9] = 0x00;
-                                if(one == 0) {
+                                if(pollIndex == 0) {
                                     commandWriteOne[10] = 0x81;
                                     commandWriteOne[11] = 0;
                                     commandWriteOne[12] = max;
-                                } else if(one > 0) {
-                                    if(KeyPressInformation.Rows[one - 1][2].ToString() == "1") {
+                                } else if(pollIndex > 0) {
+                                    if(KeyPressInformation.Rows[pollIndex - 1][2].ToString() == "1") {
                                         commandWriteOne[10] = 0x81;
-                                        int id = Convert.ToInt32(KeyPressInformation.Rows[one - 1][0].ToString());
+                                        int id = Convert.ToInt32(KeyPressInformation.Rows[pollIndex - 1][0].ToString());
                                         commandWriteOne[11] = Convert.ToByte((id & 0xff00) / 0x100);
                                         commandWriteOne[12] = Convert.ToByte(id & 0xff);
                                     } else {
@@ -1103,15 +1103,16 @@ namespace SerialPortClassLibrary {
                                     serialPortOne.Write(commandWriteOne, 0, 15);
                                 } catch { }
                             }
-                            one++;
+                            pollIndex++;
                         }
                     }
                 } else {
                     if(serialPortOne.IsOpen) {
-                        // After closeMachine is set, the 0x46 close command is sent only while one
-                        // is below 100, so the count before it stops depends on where one stood.
+                        // After closeMachine is set, the 0x46 close command is sent only while
+                        // pollIndex is below 100, so the count before it stops depends on where
+                        // pollIndex stood.
                         // CloseMachine sets closeMachine to true.
-                        if(one < 100) {
+                        if(pollIndex < 100) {
                             serialPortOne.DiscardInBuffer();
                             serialPortOne.DiscardOutBuffer();
                             commandWriteOne = new byte[15];
@@ -1135,7 +1136,7 @@ namespace SerialPortClassLibrary {
                                 serialPortOne.Write(commandWriteOne, 0, 15);
                             }catch { }
                         }
-                        one++;
+                        pollIndex++;
                     }
                 }
             }
@@ -1164,7 +1165,7 @@ namespace SerialPortClassLibrary {
         void serialPortOne_DataReceived(object sender, SerialDataReceivedEventArgs e) {
             int length, sum;
             byte[] byteData;
-            if(signOne) {
+            if(configuring) {
                 length = serialPortOne.BytesToRead;
                 // Configuration is done only when the reply starts with 0xFC and byte 4 equals the
                 // low byte of the sum of bytes 0 to 3. Any other reply keeps the query running.
@@ -1175,7 +1176,7 @@ namespace SerialPortClassLibrary {
                         sum = getSummationOne(commandReadOne, 3);
                         if(commandReadOne[4] == Convert.ToByte(sum & 0xff) 
                             && commandReadOne[0] == 0xfc) {
-                            signOne = false;
+                            configuring = false;
                         }
                     }catch {
                     }
@@ -1194,10 +1195,10 @@ namespace SerialPortClassLibrary {
                                     // valid 0xA3 reply marks that keypad as signed in (column 1
                                     // set to 1).
                                     if(commandReadOne[7] != 0x4e) {
-                                        indexOne = getOneOnlyID(commandReadOne[3], commandReadOne[4], false);
-                                        if(indexOne != -1) {
-                                            if(KeyPressInformation.Rows[indexOne][1].ToString() == "0") {
-                                                KeyPressInformation.Rows[indexOne][1]= 1;
+                                        rowIndex = getRowIndex(commandReadOne[3], commandReadOne[4], false);
+                                        if(rowIndex != -1) {
+                                            if(KeyPressInformation.Rows[rowIndex][1].ToString() == "0") {
+                                                KeyPressInformation.Rows[rowIndex][1]= 1;
                                             }
                                         }
                                     }
@@ -1227,20 +1228,20 @@ namespace SerialPortClassLibrary {
                                     if(!IsOneKey) {
                                         if(commandReadOne[0] == 98 && commandReadOne[1] == addressCode && commandReadOne[2] == 0xaa) {
                                             if(commandReadOne[5] == 0xa1 || commandReadOne[5] == 0xa2 || commandReadOne[5] == 0xa3) {
-                                                indexOne = getOneOnlyID(commandReadOne[7], commandReadOne[8], false);
-                                                if(indexOne != -1) {
+                                                rowIndex = getRowIndex(commandReadOne[7], commandReadOne[8], false);
+                                                if(rowIndex != -1) {
                                                     // Votes count only from keypads that have signed in,
                                                     // and the key code 0xA1, 0xA2 or 0xA3 maps to "1",
                                                     // "2" or "3".
-                                                    if(KeyPressInformation.Rows[indexOne][1].ToString() == "1") {
+                                                    if(KeyPressInformation.Rows[rowIndex][1].ToString() == "1") {
                                                         if(commandReadOne[5] == 0xa1) {
-                                                            KeyPressInformation.Rows[indexOne][3] = "1";
+                                                            KeyPressInformation.Rows[rowIndex][3] = "1";
                                                         } else if(commandReadOne[5] == 0xa3) {
-                                                            KeyPressInformation.Rows[indexOne][3] = "3";
+                                                            KeyPressInformation.Rows[rowIndex][3] = "3";
                                                         } else if(commandReadOne[5] == 0xa2) {
-                                                            KeyPressInformation.Rows[indexOne][3] = "2";
+                                                            KeyPressInformation.Rows[rowIndex][3] = "2";
                                                         }
-                                                        KeyPressInformation.Rows[indexOne][2]= 1;
+                                                        KeyPressInformation.Rows[rowIndex][2]= 1;
                                                     }
                                                 }
                                             }
@@ -1248,17 +1249,17 @@ namespace SerialPortClassLibrary {
                                     } else {
                                         if(commandReadOne[0] == 0x64 && commandReadOne[1] == addressCode && commandReadOne[2] == 0xaa) {
                                             if(commandReadOne[5] == 0xc1 || commandReadOne[5] == 0xc2 || commandReadOne[5] == 0xc3) {
-                                                indexOne = getOneOnlyID(commandReadOne[7], commandReadOne[8], false);
-                                                if(indexOne != -1) {
-                                                    if(KeyPressInformation.Rows[indexOne][1].ToString() == "1") {
+                                                rowIndex = getRowIndex(commandReadOne[7], commandReadOne[8], false);
+                                                if(rowIndex != -1) {
+                                                    if(KeyPressInformation.Rows[rowIndex][1].ToString() == "1") {
                                                         if(commandReadOne[5] == 0xc1) {
-                                                            KeyPressInformation.Rows[indexOne][3] = "1";
+                                                            KeyPressInformation.Rows[rowIndex][3] = "1";
                                                         } else if(commandReadOne[5] == 0xc3) {
-                                                            KeyPressInformation.Rows[indexOne][3] = "3";
+                                                            KeyPressInformation.Rows[rowIndex][3] = "3";
                                                         } else if(commandReadOne[5] == 0xc2) {
-                                                            KeyPressInformation.Rows[indexOne][3] = "2";
+                                                            KeyPressInformation.Rows[rowIndex][3] = "2";
                                                         }
-                                                        KeyPressInformation.Rows[indexOne][2]= 1;
+                                                        KeyPressInformation.Rows[rowIndex][2]= 1;
                                                     }
                                                 }
                                             }
@@ -1267,8 +1268,8 @@ namespace SerialPortClassLibrary {
                                             // bytes do not match, the row is marked "CW" without
                                             // checking for -1. An id that matches no row throws
                                             // into the empty catch.
-                                            indexOne = getOneOnlyID(commandReadOne[7], commandReadOne[8], false);
-                                            KeyPressInformation.Rows[indexOne][3] = "CW";
+                                            rowIndex = getRowIndex(commandReadOne[7], commandReadOne[8], false);
+                                            KeyPressInformation.Rows[rowIndex][3] = "CW";
                                         }
                                     }
                                 } else {
@@ -1286,17 +1287,17 @@ namespace SerialPortClassLibrary {
                                 // catch.
                                 if(commandReadOne[2] == 0xa5) {
                                     if(commandReadOne[7] == 0x01 || commandReadOne[7] == 0x02 || commandReadOne[7] == 0x03) {
-                                        indexOne = getOneOnlyID(commandReadOne[3], commandReadOne[4], false);
-                                        if(indexOne != -1) {
-                                            if(KeyPressInformation.Rows[indexOne][1].ToString() == "1") {
+                                        rowIndex = getRowIndex(commandReadOne[3], commandReadOne[4], false);
+                                        if(rowIndex != -1) {
+                                            if(KeyPressInformation.Rows[rowIndex][1].ToString() == "1") {
                                                 if(commandReadOne[7] == 0x01) {
-                                                    KeyPressInformation.Rows[indexOne][3] = "1";
+                                                    KeyPressInformation.Rows[rowIndex][3] = "1";
                                                 } else if(commandReadOne[7] == 0x03) {
-                                                    KeyPressInformation.Rows[indexOne][3] = "3";
+                                                    KeyPressInformation.Rows[rowIndex][3] = "3";
                                                 } else if(commandReadOne[7] == 0x02) {
-                                                    KeyPressInformation.Rows[indexOne][3] = "2";
+                                                    KeyPressInformation.Rows[rowIndex][3] = "2";
                                                 }
-                                                KeyPressInformation.Rows[indexOne][2]= 1;
+                                                KeyPressInformation.Rows[rowIndex][2]= 1;
                                             }
                                         }
                                     }
@@ -1313,17 +1314,17 @@ namespace SerialPortClassLibrary {
                             serialPortOne.Read(commandReadOne, 0, length);
                             commandReadOne = getByteByCyclicalRedundancyCheck(commandReadOne, 0xfb, 1, 15);
                             if(commandReadOne[2] == 0xa3 && commandReadOne[7] == 0x05) {
-                                indexOne = getOneOnlyID(commandReadOne[3], commandReadOne[4], false);
-                                if (indexOne != -1) {
-                                    if (KeyPressInformation.Rows[indexOne][1].ToString() == "1") {
+                                rowIndex = getRowIndex(commandReadOne[3], commandReadOne[4], false);
+                                if (rowIndex != -1) {
+                                    if (KeyPressInformation.Rows[rowIndex][1].ToString() == "1") {
                                         // Election answers are stored as the three raw bytes 8 to
                                         // 10 in the object column, not as text.
                                         byteData = new byte[3];
                                         for (int i = 0; i < 3; i++) {
                                             byteData[i] = commandReadOne[8 + i];
                                         }
-                                        KeyPressInformation.Rows[indexOne][3] = byteData;
-                                        KeyPressInformation.Rows[indexOne][2]= 1;
+                                        KeyPressInformation.Rows[rowIndex][3] = byteData;
+                                        KeyPressInformation.Rows[rowIndex][2]= 1;
                                     }
                                 }
                             }
@@ -1344,28 +1345,28 @@ namespace SerialPortClassLibrary {
                                     // with a different header is stored as "F2" without the
                                     // sign-in check or the -1 check.
                                     if(commandReadOne[5] >= 0xa4 && commandReadOne[5] <= 0xa8) {
-                                        indexOne = getOneOnlyID(commandReadOne[7], commandReadOne[8], false);
-                                        if (indexOne != -1) {
-                                            if (KeyPressInformation.Rows[indexOne][1].ToString() == "1") {
+                                        rowIndex = getRowIndex(commandReadOne[7], commandReadOne[8], false);
+                                        if (rowIndex != -1) {
+                                            if (KeyPressInformation.Rows[rowIndex][1].ToString() == "1") {
                                                 if (commandReadOne[5] == 0xa4) {
-                                                    KeyPressInformation.Rows[indexOne][3] = "4";
+                                                    KeyPressInformation.Rows[rowIndex][3] = "4";
                                                 } else if (commandReadOne[5] == 0xa5) {
-                                                    KeyPressInformation.Rows[indexOne][3] = "5";
+                                                    KeyPressInformation.Rows[rowIndex][3] = "5";
                                                 } else if (commandReadOne[5] == 0xa6) {
-                                                    KeyPressInformation.Rows[indexOne][3] = "6";
+                                                    KeyPressInformation.Rows[rowIndex][3] = "6";
                                                 } else if (commandReadOne[5] == 0xa7) {
-                                                    KeyPressInformation.Rows[indexOne][3] = "7";
+                                                    KeyPressInformation.Rows[rowIndex][3] = "7";
                                                 } else if (commandReadOne[5] == 0xa8) {
-                                                    KeyPressInformation.Rows[indexOne][3] = "8";
+                                                    KeyPressInformation.Rows[rowIndex][3] = "8";
                                                 }
-                                                KeyPressInformation.Rows[indexOne][2]= 1;
+                                                KeyPressInformation.Rows[rowIndex][2]= 1;
                                             }
                                         }
                                     }
                                 } else {
                                     if(commandReadOne[5] == 0xa9) {
-                                        indexOne = getOneOnlyID(commandReadOne[7], commandReadOne[8], false);
-                                        KeyPressInformation.Rows[indexOne][3]= "F2";
+                                        rowIndex = getRowIndex(commandReadOne[7], commandReadOne[8], false);
+                                        KeyPressInformation.Rows[rowIndex][3]= "F2";
                                     }
                                 }
                             } else {
@@ -1386,12 +1387,12 @@ namespace SerialPortClassLibrary {
                                 if(commandReadOne[0] == 97 && commandReadOne[1] == addressCode) {
                                     // Bytes 2 to 5 of the reply hold the score, which getEvaluate
                                     // converts to a number.
-                                    double dataOne = getEvaluate(commandReadOne[2], commandReadOne[3], commandReadOne[4], commandReadOne[5], commandReadOne[6]);
-                                    indexOne = getOneOnlyID(commandReadOne[7], commandReadOne[8], false);
-                                    if (indexOne != -1) {
-                                        if (KeyPressInformation.Rows[indexOne][1].ToString() == "1") {
-                                            KeyPressInformation.Rows[indexOne][3] = dataOne;
-                                            KeyPressInformation.Rows[indexOne][2] = 1;
+                                    double score = getEvaluate(commandReadOne[2], commandReadOne[3], commandReadOne[4], commandReadOne[5], commandReadOne[6]);
+                                    rowIndex = getRowIndex(commandReadOne[7], commandReadOne[8], false);
+                                    if (rowIndex != -1) {
+                                        if (KeyPressInformation.Rows[rowIndex][1].ToString() == "1") {
+                                            KeyPressInformation.Rows[rowIndex][3] = score;
+                                            KeyPressInformation.Rows[rowIndex][2] = 1;
                                         }
                                     }
                                 }
@@ -1474,7 +1475,7 @@ namespace SerialPortClassLibrary {
         /// <param name="b2">第二个数据。</param>
         /// <param name="IsCard">是否是一键通，一键通的是用的器材放置的位置。</param>
         /// <returns>返回所在的下标。</returns>
-        private int getOneOnlyID(byte b1, byte b2, bool IsCard) {
+        private int getRowIndex(byte b1, byte b2, bool IsCard) {
             // Keypad ids arrive as two bytes, high byte first; for example bytes 0x01, 0x2C give
             // id 300. The id is matched as text against column 0, which is why the table stores
             // ids as strings.
