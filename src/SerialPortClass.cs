@@ -470,39 +470,39 @@ namespace SerialPortClassLibrary {
             // form. It covers every byte except the last two, which must be reserved for the
             // result.
             int length = crcData.Length;
-            byte CrcHi = 0xff;
             byte CrcLo = 0xff;
+            byte CrcHi = 0xff;
             byte Temp_LSB = 1;
             byte Temp_MSB = 0xa0;
-            // CrcHi holds the low-order byte of the running register: each data byte is XORed into
-            // it, and each shift moves CrcLo's low bit into CrcHi's top bit.
+            // Each data byte is XORed into CrcLo, and each shift moves CrcHi's low bit into CrcLo's
+            // top bit.
             for(int i = 0; i < length - 2; i++) {
-                CrcHi = Convert.ToByte(CrcHi ^ crcData[i]);
+                CrcLo = Convert.ToByte(CrcLo ^ crcData[i]);
                 for(int j = 0; j < 8; j++) {
-                    byte TempCrcHi = CrcHi;
                     byte TempCrcLo = CrcLo;
-                    CrcHi = Convert.ToByte(CrcHi / 2);
+                    byte TempCrcHi = CrcHi;
                     CrcLo = Convert.ToByte(CrcLo / 2);
-                    if((TempCrcLo & 1) == 1) {
-                        CrcHi = Convert.ToByte(CrcHi | 0x80);
+                    CrcHi = Convert.ToByte(CrcHi / 2);
+                    if((TempCrcHi & 1) == 1) {
+                        CrcLo = Convert.ToByte(CrcLo | 0x80);
                     }
                     // The feedback is tested on the bit shifted out of the register before the
                     // shift, as in the right-shifting CRC form.
-                    if(Convert.ToByte(TempCrcHi & 1) == 1) {
-                        CrcHi = Convert.ToByte(CrcHi ^ Temp_LSB);
-                        CrcLo = Convert.ToByte(CrcLo ^ Temp_MSB);
+                    if(Convert.ToByte(TempCrcLo & 1) == 1) {
+                        CrcLo = Convert.ToByte(CrcLo ^ Temp_LSB);
+                        CrcHi = Convert.ToByte(CrcHi ^ Temp_MSB);
                     }
                 }
             }
-            // For sending, the CRC is written into the last two bytes, low byte first, and the
+            // For sending, the CRC is written into the last two bytes, high byte first, and the
             // same array is returned. For checking, a new two-byte array is returned so the caller
             // can compare it with the received tail.
             if(IsSend) {
-                crcData[length - 2] = CrcLo;
-                crcData[length - 1] = CrcHi;
+                crcData[length - 2] = CrcHi;
+                crcData[length - 1] = CrcLo;
                 return crcData;
             } else {
-                return new byte[] { CrcLo, CrcHi };
+                return new byte[] { CrcHi, CrcLo };
             }
         }
         /// <summary>
