@@ -2,7 +2,6 @@ using System;
 using System.Text;
 using System.IO.Ports;
 using System.Data;
-using System.Threading;
 using System.Timers;
 
 namespace SerialPortClassLibrary {
@@ -161,8 +160,7 @@ namespace SerialPortClassLibrary {
         /// </summary>
         /// <param name="PortNameOne">串口名称。</param>
         protected void InitializeSerialPort(string PortNameOne) {
-            Boolean IsPortName = IsPort(PortNameOne);
-            if(!IsPortName) {
+            if(!IsPort(PortNameOne)) {
                 return;
             }
             //初始化串口。
@@ -174,8 +172,7 @@ namespace SerialPortClassLibrary {
                 serialPortOne.WriteTimeout = timerInterval;
                 serialPortOne.DataReceived +=
                     new SerialDataReceivedEventHandler(serialPortOne_DataReceived);
-                IsPortName = serialPortOne.IsOpen;
-                if(!IsPortName) {
+                if(!serialPortOne.IsOpen) {
                     serialPortOne.Open();
                     serialPortOne.DiscardInBuffer();
                     serialPortOne.DiscardOutBuffer();
@@ -370,7 +367,7 @@ namespace SerialPortClassLibrary {
                     // encodes to a single byte here makes b[1] throw.
                     byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { charData[i] });
                     byteData[index - 1] = b[0];
-                    byteData[index] =Convert.ToByte(b[1]);
+                    byteData[index] = b[1];
                 }
             }
             // After the loop, index points at the last character byte, so the end marker goes just
@@ -393,18 +390,18 @@ namespace SerialPortClassLibrary {
             // command.
             if(electionList.Length > 7) {
                 try {
-                    string[] stringData = electionList.Split('*');
-                    if(stringData.Length == 3) {
-                        string[] stringOne = stringData[2].Split('@');
-                        if(stringOne.Length > 1) {
+                    string[] parts = electionList.Split('*');
+                    if(parts.Length == 3) {
+                        string[] names = parts[2].Split('@');
+                        if(names.Length > 1) {
                             // The size starts at 9: a 6-byte header, the 0x53 trailer and the
                             // 2-byte CRC. Each name adds 2 bytes per character plus a 0x55
                             // separator. For example the two names "AB" and "C" give 9 + 5 + 3 =
                             // 17 bytes.
                             int length = 9;
-                            for(int i = 0; i < stringOne.Length; i++) {
-                                char[] nameOne = stringOne[i].ToCharArray();
-                                for(int j = 0; j < nameOne.Length; j++) {
+                            for(int i = 0; i < names.Length; i++) {
+                                char[] nameChars = names[i].ToCharArray();
+                                for(int j = 0; j < nameChars.Length; j++) {
                                     length = length + 2;
                                 }
                                 length = length + 1;
@@ -417,31 +414,31 @@ namespace SerialPortClassLibrary {
                             // in one byte, and the encoded list length must be at most 255 plus 8.
                             // Otherwise Convert throws, and the error reaches the caller before the
                             // election starts.
-                            byteData[3] = Convert.ToByte(stringData[0]);
-                            byteData[4] = Convert.ToByte(stringData[1]);
+                            byteData[3] = Convert.ToByte(parts[0]);
+                            byteData[4] = Convert.ToByte(parts[1]);
                             byteData[5] = Convert.ToByte(length - 8);
                             int index = 5;
-                            for(int i = 0; i < stringOne.Length; i++) {
-                                char[] nameOne = stringOne[i].ToCharArray();
-                                for(int j = 0; j < nameOne.Length; j++) {
+                            for(int i = 0; i < names.Length; i++) {
+                                char[] nameChars = names[i].ToCharArray();
+                                for(int j = 0; j < nameChars.Length; j++) {
                                     index = index + 2;
-                                    if(char.IsPunctuation(nameOne[j])
-                                        || char.IsDigit(nameOne[j])
-                                        || char.IsUpper(nameOne[j])
-                                        || char.IsWhiteSpace(nameOne[j])
-                                        || char.IsSeparator(nameOne[j])
-                                        || char.IsSymbol(nameOne[j])) {
-                                        byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameOne[j] });
+                                    if(char.IsPunctuation(nameChars[j])
+                                        || char.IsDigit(nameChars[j])
+                                        || char.IsUpper(nameChars[j])
+                                        || char.IsWhiteSpace(nameChars[j])
+                                        || char.IsSeparator(nameChars[j])
+                                        || char.IsSymbol(nameChars[j])) {
+                                        byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameChars[j] });
                                         byteData[index - 1] = 0xaa;
                                         byteData[index] = (byte)(b[0] + 128);
-                                    } else if(char.IsLower(nameOne[j])) {
-                                        byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameOne[j] });
+                                    } else if(char.IsLower(nameChars[j])) {
+                                        byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameChars[j] });
                                         byteData[index - 1] = 0xaa;
                                         byteData[index] = (byte)(b[0] + 129);
                                     } else {
-                                        byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameOne[j] });
+                                        byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameChars[j] });
                                         byteData[index - 1] = b[0];
-                                        byteData[index] = Convert.ToByte(b[1]);
+                                        byteData[index] = b[1];
                                     }
                                 }
                                 index = index + 1;
@@ -488,7 +485,7 @@ namespace SerialPortClassLibrary {
                     }
                     // The feedback is tested on the bit shifted out of the register before the
                     // shift, as in the right-shifting CRC form.
-                    if(Convert.ToByte(TempCrcLo & 1) == 1) {
+                    if((TempCrcLo & 1) == 1) {
                         CrcLo = Convert.ToByte(CrcLo ^ Temp_LSB);
                         CrcHi = Convert.ToByte(CrcHi ^ Temp_MSB);
                     }
@@ -1153,7 +1150,7 @@ namespace SerialPortClassLibrary {
             // The bound is inclusive, so index 8 sums bytes 0 to 8 (nine bytes), and index 3 sums
             // four bytes. Only the low byte of the sum is compared.
             for(int i = 0; i <= index; i++) {
-                value = value + Convert.ToInt32(summation[i].ToString());
+                value = value + summation[i];
             }
             return value;
         }
@@ -1219,14 +1216,12 @@ namespace SerialPortClassLibrary {
                                 serialPortOne.Read(commandReadOne, 0, length);
                                 if(!IsOneKey) {
                                     commandReadOne = getByteByCyclicalRedundancyCheck(commandReadOne, 0x62, addressCode, 17);
-                                    length = commandReadOne.Length;
                                 } else {
                                     commandReadOne = getByteByCyclicalRedundancyCheck(commandReadOne, 0x64, addressCode, 17);
-                                    length = commandReadOne.Length;
                                 }
                                 if(commandReadOne.Length == 17) {
                                     if(!IsOneKey) {
-                                        if(commandReadOne[0] == 98 && commandReadOne[1] == addressCode && commandReadOne[2] == 0xaa) {
+                                        if(commandReadOne[0] == 0x62 && commandReadOne[1] == addressCode && commandReadOne[2] == 0xaa) {
                                             if(commandReadOne[5] == 0xa1 || commandReadOne[5] == 0xa2 || commandReadOne[5] == 0xa3) {
                                                 rowIndex = getRowIndex(commandReadOne[7], commandReadOne[8], false);
                                                 if(rowIndex != -1) {
@@ -1338,9 +1333,8 @@ namespace SerialPortClassLibrary {
                             commandReadOne = new byte[length];
                             serialPortOne.Read(commandReadOne, 0, length);
                             commandReadOne = getByteByCyclicalRedundancyCheck(commandReadOne, 0x63, addressCode,17);
-                            length = commandReadOne.Length;
                             if(commandReadOne.Length == 17) {
-                                if(commandReadOne[0] == 99 && commandReadOne[1] == addressCode && commandReadOne[2] == 0xaa) {
+                                if(commandReadOne[0] == 0x63 && commandReadOne[1] == addressCode && commandReadOne[2] == 0xaa) {
                                     // Codes 0xA4 to 0xA8 map to the grades "4" to "8". Code 0xA9
                                     // with a different header is stored as "F2" without the
                                     // sign-in check or the -1 check.
@@ -1382,9 +1376,8 @@ namespace SerialPortClassLibrary {
                             commandReadOne = new byte[length];
                             serialPortOne.Read(commandReadOne, 0, length);
                             commandReadOne = getByteByCyclicalRedundancyCheck(commandReadOne, 0x61, addressCode, 17);
-                            length = commandReadOne.Length;
                             if(commandReadOne.Length == 17) {
-                                if(commandReadOne[0] == 97 && commandReadOne[1] == addressCode) {
+                                if(commandReadOne[0] == 0x61 && commandReadOne[1] == addressCode) {
                                     // Bytes 2 to 5 of the reply hold the score, which getEvaluate
                                     // converts to a number.
                                     double score = getEvaluate(commandReadOne[2], commandReadOne[3], commandReadOne[4], commandReadOne[5], commandReadOne[6]);
@@ -1413,15 +1406,14 @@ namespace SerialPortClassLibrary {
                 // The low four bits of b5 give the number of decimal places, and the four bytes
                 // are read as eight hex digits. For example 00 00 12 34 with b5 = 2 gives
                 // "00001234", which becomes 12.34.
-                int i = b5 % 16;
-                string name = ConvertHex(b1) + ConvertHex(b2) + ConvertHex(b3) + ConvertHex(b4);
-                int nameLength = name.Length;
-                if (i != 0) {
-                    if (nameLength > i) {
-                        name = name.Insert(nameLength - i, ".");
+                int decimals = b5 % 16;
+                string digits = ConvertHex(b1) + ConvertHex(b2) + ConvertHex(b3) + ConvertHex(b4);
+                if (decimals != 0) {
+                    if (digits.Length > decimals) {
+                        digits = digits.Insert(digits.Length - decimals, ".");
                     }
                 }
-                return Convert.ToDouble(name, System.Globalization.CultureInfo.InvariantCulture);
+                return Convert.ToDouble(digits, System.Globalization.CultureInfo.InvariantCulture);
             } catch {
                 // Text that does not parse gives -1, which is then stored as that keypad's score.
                 return -1;
@@ -1456,17 +1448,16 @@ namespace SerialPortClassLibrary {
             return hexChar;
         }
         private string ConvertHex(int value) {
-            string name = string.Empty;
+            string hex = string.Empty;
             try {
-                name = GetHexChar(value % 16) + name;
-                // Only two digits are produced, so callers must pass values from 0 to 255. Because
-                // value / 16 is integer division, Math.Floor has no further effect.
-                value = (int)Math.Floor(Convert.ToDouble(value / 16));
-                name = GetHexChar(value) + name;
+                hex = GetHexChar(value % 16) + hex;
+                // Only two digits are produced, so callers must pass values from 0 to 255.
+                value = value / 16;
+                hex = GetHexChar(value) + hex;
             } catch {
-                name = "";
+                hex = "";
             }
-            return name;
+            return hex;
         }
         /// <summary>
         /// 将两个字节的ID，匹配每块器材的ID。
@@ -1601,11 +1592,10 @@ namespace SerialPortClassLibrary {
             // The name must match one of the system's serial port names exactly, including case,
             // or no port is opened.
             if(PortName != string.Empty){
-            string[] strArray = SerialPort.GetPortNames();
-            int intArrayLength = strArray.Length;
-            if(intArrayLength > 0){
-                    for(int i = 0; i < intArrayLength; i++){
-                        if(strArray[i] == PortName){
+            string[] portNames = SerialPort.GetPortNames();
+            if(portNames.Length > 0){
+                    for(int i = 0; i < portNames.Length; i++){
+                        if(portNames[i] == PortName){
                             return true;
                         }
                     }
