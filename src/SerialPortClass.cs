@@ -389,70 +389,66 @@ namespace SerialPortClassLibrary {
             // characters, not made of three '*' parts, or holding a single name gives an empty
             // command.
             if(electionList.Length > 7) {
-                try {
-                    string[] parts = electionList.Split('*');
-                    if(parts.Length == 3) {
-                        string[] names = parts[2].Split('@');
-                        if(names.Length > 1) {
-                            // The size starts at 9: a 6-byte header, the 0x53 trailer and the
-                            // 2-byte CRC. Each name adds 2 bytes per character plus a 0x55
-                            // separator. For example the two names "AB" and "C" give 9 + 5 + 3 =
-                            // 17 bytes.
-                            int length = 9;
-                            for(int i = 0; i < names.Length; i++) {
-                                char[] nameChars = names[i].ToCharArray();
-                                for(int j = 0; j < nameChars.Length; j++) {
-                                    length = length + 2;
-                                }
-                                length = length + 1;
+                string[] parts = electionList.Split('*');
+                if(parts.Length == 3) {
+                    string[] names = parts[2].Split('@');
+                    if(names.Length > 1) {
+                        // The size starts at 9: a 6-byte header, the 0x53 trailer and the
+                        // 2-byte CRC. Each name adds 2 bytes per character plus a 0x55
+                        // separator. For example the two names "AB" and "C" give 9 + 5 + 3 =
+                        // 17 bytes.
+                        int length = 9;
+                        for(int i = 0; i < names.Length; i++) {
+                            char[] nameChars = names[i].ToCharArray();
+                            for(int j = 0; j < nameChars.Length; j++) {
+                                length = length + 2;
                             }
-                            byte[] byteData = new byte[length];
-                            byteData[0] = 0xfa;
-                            byteData[1] = addressCode;
-                            byteData[2] = 0xa1;
-                            // The candidate count and the number that may be chosen must each fit
-                            // in one byte, and the encoded list length must be at most 255 plus 8.
-                            // Otherwise Convert throws, and the error reaches the caller before the
-                            // election starts.
-                            byteData[3] = Convert.ToByte(parts[0]);
-                            byteData[4] = Convert.ToByte(parts[1]);
-                            byteData[5] = Convert.ToByte(length - 8);
-                            int index = 5;
-                            for(int i = 0; i < names.Length; i++) {
-                                char[] nameChars = names[i].ToCharArray();
-                                for(int j = 0; j < nameChars.Length; j++) {
-                                    index = index + 2;
-                                    if(char.IsPunctuation(nameChars[j])
-                                        || char.IsDigit(nameChars[j])
-                                        || char.IsUpper(nameChars[j])
-                                        || char.IsWhiteSpace(nameChars[j])
-                                        || char.IsSeparator(nameChars[j])
-                                        || char.IsSymbol(nameChars[j])) {
-                                        byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameChars[j] });
-                                        byteData[index - 1] = 0xaa;
-                                        byteData[index] = (byte)(b[0] + 128);
-                                    } else if(char.IsLower(nameChars[j])) {
-                                        byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameChars[j] });
-                                        byteData[index - 1] = 0xaa;
-                                        byteData[index] = (byte)(b[0] + 129);
-                                    } else {
-                                        byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameChars[j] });
-                                        byteData[index - 1] = b[0];
-                                        byteData[index] = b[1];
-                                    }
-                                }
-                                index = index + 1;
-                                byteData[index] = 0x55;
-                            }
-                            byteData[length - 3] = 0x53;
-                            byteData[length - 2] = 0;
-                            byteData[length - 1] = 0;
-                            byteData = CyclicalRedundancyCheckOne(byteData, true);
-                            return byteData;
+                            length = length + 1;
                         }
+                        byte[] byteData = new byte[length];
+                        byteData[0] = 0xfa;
+                        byteData[1] = addressCode;
+                        byteData[2] = 0xa1;
+                        // The candidate count and the number that may be chosen must each fit
+                        // in one byte, and the encoded list length must be at most 255 plus 8.
+                        // Otherwise Convert throws, and the error reaches the caller before the
+                        // election starts.
+                        byteData[3] = Convert.ToByte(parts[0]);
+                        byteData[4] = Convert.ToByte(parts[1]);
+                        byteData[5] = Convert.ToByte(length - 8);
+                        int index = 5;
+                        for(int i = 0; i < names.Length; i++) {
+                            char[] nameChars = names[i].ToCharArray();
+                            for(int j = 0; j < nameChars.Length; j++) {
+                                index = index + 2;
+                                if(char.IsPunctuation(nameChars[j])
+                                    || char.IsDigit(nameChars[j])
+                                    || char.IsUpper(nameChars[j])
+                                    || char.IsWhiteSpace(nameChars[j])
+                                    || char.IsSeparator(nameChars[j])
+                                    || char.IsSymbol(nameChars[j])) {
+                                    byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameChars[j] });
+                                    byteData[index - 1] = 0xaa;
+                                    byteData[index] = (byte)(b[0] + 128);
+                                } else if(char.IsLower(nameChars[j])) {
+                                    byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameChars[j] });
+                                    byteData[index - 1] = 0xaa;
+                                    byteData[index] = (byte)(b[0] + 129);
+                                } else {
+                                    byte[] b = Encoding.GetEncoding("GB2312").GetBytes(new char[] { nameChars[j] });
+                                    byteData[index - 1] = b[0];
+                                    byteData[index] = b[1];
+                                }
+                            }
+                            index = index + 1;
+                            byteData[index] = 0x55;
+                        }
+                        byteData[length - 3] = 0x53;
+                        byteData[length - 2] = 0;
+                        byteData[length - 1] = 0;
+                        byteData = CyclicalRedundancyCheckOne(byteData, true);
+                        return byteData;
                     }
-                } catch {
-                    throw;
                 }
             }
             return new byte[0];
